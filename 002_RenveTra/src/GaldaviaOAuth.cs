@@ -71,23 +71,23 @@ namespace RenveTra
         /// </summary>
         public void SetOAuthParameters(Options opt)
         {
-            userName = opt.username;
-            filePath = opt.filepath;
+            userName = opt.UserName;
+            filePath = opt.OutputDirectory;
             serviceUserName = "";
             serviceEmail = "";
-            serviceName = opt.provider;
+            serviceName = opt.Provider;
             // Any provider value other than google, salesforce or specify selects LinkedIn,
             // including none at all; specify selects the webcam.
             _Provider = oauthProvider.linkedin;
-            if (opt.provider == "google")
+            if (opt.Provider == "google")
             {
                 _Provider = oauthProvider.google;
             }
-            else if (opt.provider == "salesforce")
+            else if (opt.Provider == "salesforce")
             {
                 _Provider = oauthProvider.salesforce;
             }
-            else if (opt.provider == "specify")
+            else if (opt.Provider == "specify")
             {
                 _Provider = oauthProvider.webcam;
             }
