@@ -45,9 +45,10 @@ namespace Tests
             };
             using (Process process = Process.Start(start))
             {
-                string output = process.StandardOutput.ReadToEndAsync().Result + process.StandardError.ReadToEnd();
+                var output = process.StandardOutput.ReadToEndAsync();
+                string errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                return output;
+                return output.Result + errors;
             }
         }
 
