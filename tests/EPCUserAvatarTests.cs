@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -18,6 +19,7 @@ namespace Tests
     public class EPCUserAvatarTests : IDisposable
     {
         private const string PictureKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\AccountPicture\Users\S-1-5-32-545";
+        private const string PreviousUserKey = @"Software\Garleto\GaldaviaClient\FA_UI";
         private readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly string defaultPicture = string.Format(@"{0}\Microsoft\User Account Pictures\user-32.png",
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
@@ -30,6 +32,7 @@ namespace Tests
         public void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(PictureKey, false);
+            Registry.CurrentUser.DeleteSubKeyTree(PreviousUserKey, false);
             File.Delete(defaultPicture);
             Directory.Delete(root, true);
         }
@@ -112,6 +115,22 @@ namespace Tests
             Assert.Contains("Required option '--outputdir' is missing.", output);
             Assert.Contains("The local username to obtain an image from", output);
             Assert.Empty(Directory.GetFileSystemEntries(root));
+        }
+
+        /// <summary>
+        /// Only Windows 7 runs read the previous user name, so it is read here directly: a key
+        /// without the value must read as no previous user, not as one to copy a picture from.
+        /// </summary>
+        [Fact]
+        public void PreviousUserNameKeyWithoutItsValueReadsAsEmpty()
+        {
+            Registry.CurrentUser.CreateSubKey(PreviousUserKey).Close();
+
+            object name = Type.GetType("EPCUserAvatar.Program, EPCUserAvatar")
+                .GetMethod("GetPreviousUserName", BindingFlags.Static | BindingFlags.NonPublic)
+                .Invoke(null, new object[] { "alice" });
+
+            Assert.Equal("", name);
         }
     }
 }

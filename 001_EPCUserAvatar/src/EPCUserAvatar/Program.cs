@@ -11,7 +11,7 @@ namespace EPCUserAvatar {
     class Program {
 
         /// <summary>
-        /// Returns an empty string when the key is absent; the argument is not read.
+        /// Returns an empty string when the key or its value is absent; the argument is not read.
         /// </summary>
         private static string GetPreviousUserName(string CurrentUserName)
         {
@@ -19,7 +19,7 @@ namespace EPCUserAvatar {
             string res = "";
             if (faUIRegistry != null) 
             {
-                res = (string)faUIRegistry.GetValue("PreviousUserName");
+                res = (string)faUIRegistry.GetValue("PreviousUserName", "");
                 faUIRegistry.Close();
             }
 
