@@ -64,6 +64,7 @@ namespace RenveTra {
             // until one carries both.
             if (context.Request.QueryString.Get("error") != null) {
                 output(String.Format("OAuth authorization error: {0}.", context.Request.QueryString.Get("error")));
+                http.Stop();
                 return ret;
             }
             while (context.Request.QueryString.Get("code") == null || context.Request.QueryString.Get("state") == null) {
@@ -96,6 +97,7 @@ namespace RenveTra {
                 Console.WriteLine("HTTP server stopped.");
                 ret = 1;
             }
+            http.Stop();
             return ret;
         }
 

@@ -55,6 +55,7 @@ namespace RenveTra {
             if (context.Request.QueryString.Get("error") != null)
             {
                 output(String.Format("OAuth authorization error: {0}.", context.Request.QueryString.Get("error")));
+                http.Stop();
                 return ret;
             }
             while (context.Request.QueryString.Get("code") == null || context.Request.QueryString.Get("state") == null)
@@ -88,6 +89,7 @@ namespace RenveTra {
                 Console.WriteLine("HTTP server stopped.");
                 ret = 1;
             }
+            http.Stop();
             return ret;
         }
 
