@@ -188,7 +188,7 @@ namespace RenveTra {
                         responseText = emailReader.ReadToEnd();
                         output(responseText);
 
-                        match = Regex.Match(responseText, "\"emailAddress\"[\\s]*:[\\s]*\"(?<emailAddress>.*)\"", RegexOptions.IgnoreCase);
+                        match = Regex.Match(responseText, "\"emailAddress\"[\\s]*:[\\s]*\"(?<emailAddress>.*?)\"", RegexOptions.IgnoreCase);
                         email = match.Groups["emailAddress"].Value;
                         ret = 1;
                     }
