@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -114,6 +115,34 @@ namespace Tests
                 }
             }
             Assert.True(new RenveTra.GaldaviaOAuth().ProcessRebranding());
+        }
+
+        /// <summary>
+        /// What a sign-in hands on after its download: a second PNG picture for the same user must
+        /// replace the first.
+        /// </summary>
+        [Fact]
+        public void AnotherPngPictureReplacesTheUsersPicture()
+        {
+            string outputDir = Path.Combine(root, "out");
+            var auth = new RenveTra.GaldaviaOAuth();
+            auth.SetOAuthParameters(new Options { UserName = "bob", OutputDirectory = outputDir, Provider = "google" });
+            foreach (int width in new[] { 40, 60 })
+            {
+                string download = Path.Combine(root, "download.png");
+                using (var bitmap = new Bitmap(width, 30))
+                {
+                    bitmap.Save(download, ImageFormat.Png);
+                }
+                auth.SetDownloadFile(download);
+                typeof(RenveTra.GaldaviaOAuth).GetMethod("TransformPicture", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(auth, null);
+            }
+
+            using (var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(outputDir + @"\bob.png"))))
+            {
+                Assert.Equal(60, image.Width);
+            }
         }
     }
 }

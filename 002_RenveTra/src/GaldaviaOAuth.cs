@@ -322,9 +322,8 @@ namespace RenveTra
 
         /// <summary>
         /// Errors go only to the console; the caller checks for the destination file instead. A PNG
-        /// source goes through File.Copy, which throws if the destination exists, so an older
-        /// &lt;user&gt;.png is then kept. The using block releases the lock Image.FromFile holds,
-        /// so the caller can delete the source.
+        /// source is copied over any older &lt;user&gt;.png. The using block releases the lock
+        /// Image.FromFile holds, so the caller can delete the source.
         /// </summary>
         private static void convertToPNG(string srcPath, string destPath) {
             try
@@ -333,7 +332,7 @@ namespace RenveTra
                 {
                     if (srcImage.RawFormat.Equals(ImageFormat.Png))
                     {
-                        File.Copy(srcPath, destPath);
+                        File.Copy(srcPath, destPath, true);
                     }
                     else
                     {
