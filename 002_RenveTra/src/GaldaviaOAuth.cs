@@ -477,9 +477,11 @@ namespace RenveTra
 
             using (StreamReader reader = new StreamReader(stream))
             {
+                string body = string.Empty;
                 try
                 {
-                    XElement errors = XDocument.Parse(reader.ReadToEnd()).Root;
+                    body = reader.ReadToEnd();
+                    XElement errors = XDocument.Parse(body).Root;
                     if (errors == null)
                         return defRes;
                     XElement statusError = errors.Element("status");
@@ -517,7 +519,7 @@ namespace RenveTra
                 }
                 catch (Exception)
                 {
-                    return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, reader.ReadToEnd());
+                    return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, body);
                 }
             }
         }
