@@ -244,16 +244,18 @@ namespace RenveTra
             {
                 if (_Provider == oauthProvider.webcam)
                 {
-                    WebCam camera = new WebCam(downloadPictureFile);
-                    // A cancelled dialog deletes any snapshot already written to the download
-                    // path.
-                    if (camera.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    using (WebCam camera = new WebCam(downloadPictureFile))
                     {
-                        TransformPicture(); 
-                        return 1;
+                        // A cancelled dialog deletes any snapshot already written to the download
+                        // path.
+                        if (camera.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                        {
+                            TransformPicture(); 
+                            return 1;
+                        }
+                        else if (File.Exists(downloadPictureFile))
+                            File.Delete(downloadPictureFile);
                     }
-                    else if (File.Exists(downloadPictureFile))
-                        File.Delete(downloadPictureFile);
                 }
                 else
                 {
@@ -379,8 +381,8 @@ namespace RenveTra
             try
             {
                 using (var ms = new MemoryStream(File.ReadAllBytes(srcPath)))
+                using (var stream = Image.FromStream(ms))
                 {
-                    var stream = Image.FromStream(ms);
                     int newWidth = stream.Width;
                     int newHeight = stream.Height;
                     int newsizewidth = toWidth;
@@ -397,11 +399,11 @@ namespace RenveTra
                     }
                     
                     using (var outms = new MemoryStream())
+                    using (var thumbnail = stream.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero))
                     {
                         // Saving in the source's format keeps the bytes PNG, matching the
                         // data:image/png prefix.
-                        stream.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero)
-                            .Save(outms, stream.RawFormat);
+                        thumbnail.Save(outms, stream.RawFormat);
                         string encoded = Convert.ToBase64String(outms.ToArray());
 
                         using (var streamWriter = new StreamWriter(destPath))

@@ -10,7 +10,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         public ServiceController(string name)
         {
@@ -22,6 +22,10 @@ namespace System.ServiceProcess
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }

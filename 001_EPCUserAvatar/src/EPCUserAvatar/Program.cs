@@ -42,6 +42,7 @@ namespace EPCUserAvatar {
             {
                 // The key exists
                 faUIRegistry.SetValue("PreviousUserName", CurrentUserName, RegistryValueKind.String);
+                faUIRegistry.Close();
                 res = true;
             }
 
@@ -54,11 +55,13 @@ namespace EPCUserAvatar {
         /// </summary>
         private static void WaitForLanmanServer()
         {
-            var serviceController = new System.ServiceProcess.ServiceController("LanmanServer");
-            if (serviceController.Status != System.ServiceProcess.ServiceControllerStatus.Running)
+            using (var serviceController = new System.ServiceProcess.ServiceController("LanmanServer"))
             {
-                var timeout = new TimeSpan(0, 1, 0);
-                serviceController.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, timeout);
+                if (serviceController.Status != System.ServiceProcess.ServiceControllerStatus.Running)
+                {
+                    var timeout = new TimeSpan(0, 1, 0);
+                    serviceController.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, timeout);
+                }
             }
         }
 
@@ -261,8 +264,8 @@ namespace EPCUserAvatar {
         private static void resizePNGImage(string srcPath, string destPath, int toWidth) {
             try {
                 // Loaded through a memory copy so the source file is not held open by the Image.
-                using (var stream = new MemoryStream(File.ReadAllBytes(srcPath))) {
-                    Image srcImage = Image.FromStream(stream);
+                using (var stream = new MemoryStream(File.ReadAllBytes(srcPath)))
+                using (Image srcImage = Image.FromStream(stream)) {
 
                     int width = srcImage.Width;
                     int height = srcImage.Height;
@@ -280,7 +283,9 @@ namespace EPCUserAvatar {
                     }
                     // GetThumbnailImage requires an abort callback and a callback-data pointer;
                     // these are the values it accepts when no abort is needed.
-                    srcImage.GetThumbnailImage(width, height, () => false, IntPtr.Zero).Save(destPath);
+                    using (Image thumbnail = srcImage.GetThumbnailImage(width, height, () => false, IntPtr.Zero)) {
+                        thumbnail.Save(destPath);
+                    }
                 }
             }
             catch (Exception e) {
