@@ -465,9 +465,9 @@ namespace RenveTra
         /// A missing response or element, an unknown status or unparsable XML all give
         /// UnparsedWebException. 401 and 403 are refined by phrases in the lower-cased message.
         /// </summary>
-        internal static AvatarTuple<ProviderResponseStatus, string> GetResponseError(WebException wex)
+        internal static Tuple<ProviderResponseStatus, string> GetResponseError(WebException wex)
         {
-            var defRes = new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, wex.Message);
+            var defRes = new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, wex.Message);
 
             if (wex.Response == null)
                 return defRes;
@@ -493,26 +493,26 @@ namespace RenveTra
                     switch (Convert.ToInt32(statusError.Value))
                     {
                         case 400:
-                            return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.BadRequest, messageError.Value);
+                            return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.BadRequest, messageError.Value);
                         case 401:
                             if (messageError.Value.ToLower().Contains("expired"))
-                                return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.ExpiredToken, messageError.Value);
+                                return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.ExpiredToken, messageError.Value);
                             if (messageError.Value.ToLower().Contains("invalid access token") || messageError.Value.ToLower().Contains("unable to verify access token"))
-                                return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.InvalidAccessToken, messageError.Value);
+                                return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.InvalidAccessToken, messageError.Value);
                             if (messageError.Value.ToLower().Contains("ssl required"))
-                                return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.SslRequired, messageError.Value);
+                                return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.SslRequired, messageError.Value);
                             break;
                         case 403:
                             if (messageError.Value.ToLower().Contains("throttle limit for calls to this resource"))
-                                return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.TrottleLimitReached, messageError.Value);
+                                return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.TrottleLimitReached, messageError.Value);
                             if (messageError.Value.ToLower().Contains("unauthorized change of forum type") || messageError.Value.ToLower().Contains("anetauthexception: applicationrequired"))
-                                return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnauthorizedAction, messageError.Value);
+                                return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnauthorizedAction, messageError.Value);
                             else
-                                return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, messageError.Value);
+                                return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, messageError.Value);
                         case 404:
-                            return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.PageNotFound, messageError.Value);
+                            return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.PageNotFound, messageError.Value);
                         case 500:
-                            return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.InternalServerError, messageError.Value);
+                            return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.InternalServerError, messageError.Value);
                         default:
                             return defRes;
                     }
@@ -521,7 +521,7 @@ namespace RenveTra
                 }
                 catch (Exception)
                 {
-                    return new AvatarTuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, body);
+                    return new Tuple<ProviderResponseStatus, string>(ProviderResponseStatus.UnparsedWebException, body);
                 }
             }
         }
