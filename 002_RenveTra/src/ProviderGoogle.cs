@@ -29,7 +29,6 @@ namespace RenveTra {
 
             int ret = 0;
 
-            bool httpstopped = false;
             // Generates state and PKCE values.
             string state = randomDataBase64url(32);
 
@@ -70,10 +69,9 @@ namespace RenveTra {
             while (context.Request.QueryString.Get("code") == null || context.Request.QueryString.Get("state") == null) {
                 context = http.GetContext();
             }
-            httpstopped = true;
 
             // extracts the code
-            var code = context.Request.QueryString.Get("code").ToString();
+            var code = context.Request.QueryString.Get("code");
             var incoming_state = context.Request.QueryString.Get("state");
 
             // A mismatched state returns 0 without answering the browser.

@@ -29,7 +29,6 @@ namespace RenveTra {
         {
             int ret = 0;
 
-            bool httpstopped = false;
             // Generates state and PKCE values.
             string state = randomDataBase64url(32);
 
@@ -62,10 +61,9 @@ namespace RenveTra {
             {
                 context = http.GetContext();
             }
-            httpstopped = true;
 
             // extracts the code
-            var code = context.Request.QueryString.Get("code").ToString();
+            var code = context.Request.QueryString.Get("code");
             var incoming_state = context.Request.QueryString.Get("state");
 
             // A mismatched state returns 0, and the browser gets no reply.
