@@ -381,29 +381,28 @@ namespace RenveTra
             try
             {
                 using (var ms = new MemoryStream(File.ReadAllBytes(srcPath)))
-                using (var stream = Image.FromStream(ms))
+                using (var srcImage = Image.FromStream(ms))
                 {
-                    int newWidth = stream.Width;
-                    int newHeight = stream.Height;
-                    int newsizewidth = toWidth;
-                    if (newWidth > newsizewidth)
+                    int newWidth = srcImage.Width;
+                    int newHeight = srcImage.Height;
+                    if (newWidth > toWidth)
                     {
-                        newHeight = newHeight * newsizewidth / newWidth;
-                        newWidth = newsizewidth;
+                        newHeight = newHeight * toWidth / newWidth;
+                        newWidth = toWidth;
                     }
                     
-                    if (newHeight > newsizewidth)
+                    if (newHeight > toWidth)
                     {
-                        newWidth = newWidth * newsizewidth / newHeight;
-                        newHeight = newsizewidth;
+                        newWidth = newWidth * toWidth / newHeight;
+                        newHeight = toWidth;
                     }
                     
                     using (var outms = new MemoryStream())
-                    using (var thumbnail = stream.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero))
+                    using (var thumbnail = srcImage.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero))
                     {
                         // Saving in the source's format keeps the bytes PNG, matching the
                         // data:image/png prefix.
-                        thumbnail.Save(outms, stream.RawFormat);
+                        thumbnail.Save(outms, srcImage.RawFormat);
                         string encoded = Convert.ToBase64String(outms.ToArray());
 
                         using (var streamWriter = new StreamWriter(destPath))
