@@ -184,19 +184,19 @@ namespace EPCUserAvatar {
                 string imageLocation = string.Empty;
 
                 // Look up the account picture under the builtin users SID first, then under the current user's SID
-                RegistryKey AccountPictureReg1 = Registry.LocalMachine.OpenSubKey(String.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\AccountPicture\Users\{0}", sid));
+                RegistryKey AccountPictureReg = Registry.LocalMachine.OpenSubKey(String.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\AccountPicture\Users\{0}", sid));
 
-                if (AccountPictureReg1 == null) { 
-                    AccountPictureReg1 = Registry.LocalMachine.OpenSubKey(String.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\AccountPicture\Users\{0}", currentUserPrinciple.Sid));
+                if (AccountPictureReg == null) { 
+                    AccountPictureReg = Registry.LocalMachine.OpenSubKey(String.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\AccountPicture\Users\{0}", currentUserPrinciple.Sid));
                  }
 
                 // Check if image exist and convert
-                if (AccountPictureReg1 != null) {
-                    string[] valueNames = AccountPictureReg1.GetValueNames();
+                if (AccountPictureReg != null) {
+                    string[] valueNames = AccountPictureReg.GetValueNames();
                     // Every value under the key is tried in order. The loop stops at the first
                     // image for which the base64 file exists after the attempt.
                     foreach (string valueName in valueNames) {
-                        imageLocation = (string)AccountPictureReg1.GetValue(valueName);
+                        imageLocation = (string)AccountPictureReg.GetValue(valueName);
                         if (!string.IsNullOrEmpty(imageLocation) && File.Exists(imageLocation)) {
                             convertToPNG(imageLocation, workingDest);
                             if (File.Exists(workingDest)) {
@@ -208,7 +208,7 @@ namespace EPCUserAvatar {
                             }
                         }
                     }
-                    AccountPictureReg1.Close();
+                    AccountPictureReg.Close();
                 }
 
                 // No converted image means no usable account picture, so the default picture is
